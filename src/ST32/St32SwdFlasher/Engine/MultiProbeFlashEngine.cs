@@ -1,0 +1,18 @@
+namespace St32SwdFlasher.Engine
+{
+    internal enum ProbeRunStatus
+    {
+        Idle,
+        Downloading,
+        Restarting,
+        Stopped,
+        Completed
+    }
+
+    internal enum TargetFamilyFilter
+    {
+        Any,
+        StLinkOnly,
+        UpstreamOnly
+    }
+}

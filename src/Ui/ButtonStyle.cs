@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+using ElsaZa.Util;
+
+namespace St32SwdFlasher
+{
+    /// <summary>The three button roles.</summary>
+    public enum ButtonVariant
+    {
+        Primary,
+        Secondary,
+        Danger
+    }
+}

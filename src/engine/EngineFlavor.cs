@@ -1,0 +1,8 @@
+namespace St32SwdFlasher.Engine
+{
+    internal enum EngineFlavor
+    {
+        St = 0,
+        Upstream = 1
+    }
+}
