@@ -43,7 +43,7 @@ namespace St32SwdFlasher
                 if (IsDisposed || Disposing) return;
                 ClearComboSelections();
                 UpdateCheckboxFlowPadding();
-                EnsureElsaZaLogin();
+                EnsureOrderPayLogin();
                 if (btnStart.Enabled)
                     ActiveControl = btnStart;
             });
@@ -294,7 +294,7 @@ namespace St32SwdFlasher
                 catch { }
             }
             Engine.OpenOcdRunner.KillAll();
-            if (_elsaZa != null) _elsaZa.Dispose();
+            if (_orderPay != null) _orderPay.Dispose();
             base.OnFormClosing(e);
         }
 

@@ -6,25 +6,17 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using ElsaZa_Core.Cloud;
-using ElsaZa_Core.Cloud.Api;
-using ElsaZa_Core.Cloud.Models;
-using ElsaZa_Core.Helpers;
-using ElsaZa_Core_UI.Auth;
-using ElsaZa_Core_UI.Banner;
 using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher
 {
     public partial class SwdFlashForm : Form
     {
-        private DataGridViewCheckBoxColumn colSelect;
-
         private void BtnStart_Click(object sender, EventArgs e)
         {
             if (!_isLoggedIn)
             {
-                EnsureElsaZaLogin();
+                EnsureOrderPayLogin();
                 if (!_isLoggedIn)
                 {
                     MessageBox.Show(T("MsgLoginRequired"), T("TitleError"),
@@ -92,7 +84,7 @@ namespace St32SwdFlasher
             foreach (var probe in selectedProbes)
             {
                 if (probe.UsesSeggerDriver) continue;
-                if (probe.Kind == ProbeKind.STLink)
+                if (probe.Kind == ProbeKind.StLink)
                 {
                     if (!OpenOcdLocator.StEngineAvailable)
                     {

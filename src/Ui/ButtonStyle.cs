@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using ElsaZa.Util;
 
 namespace St32SwdFlasher
 {

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using ElsaZa.Util;
 using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher

@@ -63,7 +63,7 @@ namespace St32SwdFlasher.Engine
             _target = request.Target;
             Banks = new List<FlashBank>();
 
-            if (_probe.Kind == ProbeKind.St)
+            if (_probe.Kind == ProbeKind.StLink)
             {
                 Flavor = EngineFlavor.St;
                 EngineExe = OpenOcdLocator.StEngineExe;
@@ -98,7 +98,7 @@ namespace St32SwdFlasher.Engine
 
         private List<InterfaceCandidate> GetCandidates()
         {
-            if (_probe.Kind == ProbeKind.St)
+            if (_probe.Kind == ProbeKind.StLink)
             {
                 // DAP-direct is tried first; HLA is the fallback when it fails.
                 return new List<InterfaceCandidate>
