@@ -111,14 +111,14 @@ namespace St32SwdFlasher
             this.rootLayout.Name = "rootLayout";
             this.rootLayout.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
             this.rootLayout.RowCount = 8;
-            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 50F));
-            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 160F));
-            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 38F));
+            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(50)));
+            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(160)));
+            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(38)));
             this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
             this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 32F));
             this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 154F));
-            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 62F));
-            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 34F));
+            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(62)));
+            this.rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(36)));
             this.rootLayout.Size = new System.Drawing.Size(1180, 820);
             this.rootLayout.TabIndex = 0;
             // 
@@ -128,7 +128,7 @@ namespace St32SwdFlasher
             this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 200F));
+            this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(200)));
             this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this.brandRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this.brandRow.Controls.Add(this.lblBrand, 0, 0);
@@ -391,7 +391,7 @@ namespace St32SwdFlasher
             // 
             this.settingsRow2.ColumnCount = 3;
             this.settingsRow2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.settingsRow2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 240F));
+            this.settingsRow2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, UiTheme.Scale(240)));
             this.settingsRow2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             this.settingsRow2.Controls.Add(this.lblReset, 0, 0);
             this.settingsRow2.Controls.Add(this.cmbReset, 1, 0);
@@ -560,6 +560,7 @@ namespace St32SwdFlasher
             this.colSelect.HeaderText = "";
             this.colSelect.MinimumWidth = 40;
             this.colSelect.Name = "colSelect";
+            this.colSelect.ReadOnly = true;
             this.colSelect.Resizable = System.Windows.Forms.DataGridViewTriState.False;
             this.colSelect.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
             this.colSelect.Width = 44;
@@ -579,7 +580,7 @@ namespace St32SwdFlasher
             this.colProbe.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
             this.colProbe.FillWeight = 160F;
             this.colProbe.HeaderText = "";
-            this.colProbe.MinimumWidth = 220;
+            this.colProbe.MinimumWidth = 200;
             this.colProbe.Name = "colProbe";
             this.colProbe.ReadOnly = true;
             this.colProbe.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
@@ -591,7 +592,7 @@ namespace St32SwdFlasher
             this.colProgress.Name = "colProgress";
             this.colProgress.ReadOnly = true;
             this.colProgress.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
-            this.colProgress.Width = 150;
+            this.colProgress.Width = 130;
             // 
             // colStatus
             // 
@@ -600,14 +601,14 @@ namespace St32SwdFlasher
             this.colStatus.Name = "colStatus";
             this.colStatus.ReadOnly = true;
             this.colStatus.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
-            this.colStatus.Width = 150;
+            this.colStatus.Width = 140;
             // 
             // colError
             // 
             this.colError.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
             this.colError.FillWeight = 140F;
             this.colError.HeaderText = "";
-            this.colError.MinimumWidth = 160;
+            this.colError.MinimumWidth = 120;
             this.colError.Name = "colError";
             this.colError.ReadOnly = true;
             this.colError.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
@@ -678,12 +679,12 @@ namespace St32SwdFlasher
             // actionLayout
             // 
             this.actionLayout.ColumnCount = 6;
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 17F));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 19F));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 6F));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 18F));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 13F));
+            this.actionLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 27F));
             this.actionLayout.Controls.Add(this.btnRefresh, 0, 0);
             this.actionLayout.Controls.Add(this.btnListen, 1, 0);
             this.actionLayout.Controls.Add(this.btnExportAll, 3, 0);
@@ -698,9 +699,8 @@ namespace St32SwdFlasher
             // 
             // btnRefresh
             // 
-            this.btnRefresh.Anchor = System.Windows.Forms.AnchorStyles.Left;
-            this.btnRefresh.AutoSize = true;
-            this.btnRefresh.MinimumSize = new System.Drawing.Size(120, 38);
+            this.btnRefresh.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnRefresh.Size = new System.Drawing.Size(UiTheme.Scale(150), UiTheme.Scale(40));
             this.btnRefresh.Margin = new System.Windows.Forms.Padding(0, 0, 10, 0);
             this.btnRefresh.Name = "btnRefresh";
             this.btnRefresh.TabIndex = 0;
@@ -709,9 +709,8 @@ namespace St32SwdFlasher
             // 
             // btnListen
             // 
-            this.btnListen.Anchor = System.Windows.Forms.AnchorStyles.Left;
-            this.btnListen.AutoSize = true;
-            this.btnListen.MinimumSize = new System.Drawing.Size(120, 38);
+            this.btnListen.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnListen.Size = new System.Drawing.Size(UiTheme.Scale(150), UiTheme.Scale(40));
             this.btnListen.Margin = new System.Windows.Forms.Padding(0, 0, 10, 0);
             this.btnListen.Name = "btnListen";
             this.btnListen.TabIndex = 1;
@@ -720,9 +719,8 @@ namespace St32SwdFlasher
             // 
             // btnExportAll
             // 
-            this.btnExportAll.Anchor = System.Windows.Forms.AnchorStyles.Right;
-            this.btnExportAll.AutoSize = true;
-            this.btnExportAll.MinimumSize = new System.Drawing.Size(120, 38);
+            this.btnExportAll.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnExportAll.Size = new System.Drawing.Size(UiTheme.Scale(150), UiTheme.Scale(40));
             this.btnExportAll.Margin = new System.Windows.Forms.Padding(10, 0, 0, 0);
             this.btnExportAll.Name = "btnExportAll";
             this.btnExportAll.TabIndex = 2;
@@ -731,9 +729,8 @@ namespace St32SwdFlasher
             // 
             // btnStopAll
             // 
-            this.btnStopAll.Anchor = System.Windows.Forms.AnchorStyles.Right;
-            this.btnStopAll.AutoSize = true;
-            this.btnStopAll.MinimumSize = new System.Drawing.Size(120, 38);
+            this.btnStopAll.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnStopAll.Size = new System.Drawing.Size(UiTheme.Scale(150), UiTheme.Scale(40));
             this.btnStopAll.Margin = new System.Windows.Forms.Padding(10, 0, 0, 0);
             this.btnStopAll.Name = "btnStopAll";
             this.btnStopAll.TabIndex = 3;
@@ -742,9 +739,8 @@ namespace St32SwdFlasher
             // 
             // btnStart
             // 
-            this.btnStart.Anchor = System.Windows.Forms.AnchorStyles.Right;
-            this.btnStart.AutoSize = true;
-            this.btnStart.MinimumSize = new System.Drawing.Size(150, 38);
+            this.btnStart.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnStart.Size = new System.Drawing.Size(UiTheme.Scale(150), UiTheme.Scale(40));
             this.btnStart.Margin = new System.Windows.Forms.Padding(10, 0, 0, 0);
             this.btnStart.Name = "btnStart";
             this.btnStart.TabIndex = 4;

@@ -40,8 +40,8 @@ namespace OrderPaySys.Sdk
         public bool IsLoggedIn { get { return _signedInUser != null; } }
         public string UserId { get { return _signedInUser; } }
 
-        /// <summary>The store market of the signed-in account; this stand-in has only one.</summary>
-        public string MarketName { get { return "Global"; } }
+        /// <summary>The store market of the account; this stand-in has only the standard one.</summary>
+        public string MarketName { get { return "standard"; } }
 
         /// <summary>The local file that receives usage events: one line per event.</summary>
         public static string EventLogPath

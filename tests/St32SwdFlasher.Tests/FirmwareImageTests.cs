@@ -49,19 +49,19 @@ namespace St32SwdFlasher.Tests
         }
 
         [Theory]
-        [InlineData("", FirmwareError.NoFile)]
-        [InlineData("missing.hex", FirmwareError.FileNotFound)]
-        [InlineData("empty.bin", FirmwareError.EmptyFile)]
-        [InlineData("eof-only.hex", FirmwareError.EmptyFile)]
-        [InlineData("text.hex", FirmwareError.UnsupportedFormat)]
-        [InlineData("bad-digits.hex", FirmwareError.InvalidRecord)]
-        [InlineData("bad-type.hex", FirmwareError.InvalidRecord)]
-        [InlineData("bad-sum.hex", FirmwareError.InvalidChecksum)]
-        [InlineData("past-4gib.hex", FirmwareError.InvalidAddress)]
-        [InlineData("past-4gib.bin", FirmwareError.InvalidAddress)]
-        [InlineData("twice.hex", FirmwareError.OverlappingData)]
-        [InlineData("huge.bin", FirmwareError.TooLarge)]
-        public void EachBrokenFileGivesItsError(string name, FirmwareError expected)
+        [InlineData("", "NoFile")]
+        [InlineData("missing.hex", "FileNotFound")]
+        [InlineData("empty.bin", "EmptyFile")]
+        [InlineData("eof-only.hex", "EmptyFile")]
+        [InlineData("text.hex", "UnsupportedFormat")]
+        [InlineData("bad-digits.hex", "InvalidRecord")]
+        [InlineData("bad-type.hex", "InvalidRecord")]
+        [InlineData("bad-sum.hex", "InvalidChecksum")]
+        [InlineData("past-4gib.hex", "InvalidAddress")]
+        [InlineData("past-4gib.bin", "InvalidAddress")]
+        [InlineData("twice.hex", "OverlappingData")]
+        [InlineData("huge.bin", "TooLarge")]
+        public void EachBrokenFileGivesItsError(string name, string expected)
         {
             using (var bench = new TestBench())
             {
@@ -80,7 +80,7 @@ namespace St32SwdFlasher.Tests
 
                 var ex = Assert.Throws<FirmwareFormatException>(() => FirmwareImage.Load(path, 0xFFFFFFF8));
 
-                Assert.Equal(expected, ex.Error);
+                Assert.Equal(expected, ex.Error.ToString());
             }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using St32SwdFlasher.Engine;
 using Xunit;
@@ -24,27 +25,28 @@ namespace St32SwdFlasher.Tests
                 Assert.Equal(
                     new[] { "STM32 STLink||Missing", "STM32 STLink|0670FF505150|Ready", "J-Link OB|000801234567|Ready", "DAPLink CMSIS-DAP|DAP0001|Ready" },
                     probes.Select(p => p.DisplayName + "|" + p.Serial + "|" + p.DriverState));
-                Assert.Equal(new[] { ProbeKind.StLink, ProbeKind.StLink, ProbeKind.JLink, ProbeKind.CmsisDap }, probes.Select(p => p.Kind));
+                Assert.Equal(new[] { ProbeKind.StLink, ProbeKind.StLink, ProbeKind.JLink, ProbeKind.CmsisDap }, probes.Select(p => p.Kind).ToArray());
                 Assert.True(probes[2].HasUsableInterface);
                 Assert.False(probes[2].UsesSeggerDriver);
             }
         }
 
         [Theory]
-        [InlineData(ProbeKind.StLink, "WinUSB", false, false, ProbeDriverState.Ready, true)]
-        [InlineData(ProbeKind.StLink, "", true, false, ProbeDriverState.Missing, false)]
-        [InlineData(ProbeKind.JLink, "JLINK", false, false, ProbeDriverState.NeedsWinUsb, false)]
-        [InlineData(ProbeKind.JLink, "JLINK", false, true, ProbeDriverState.Ready, true)]
-        [InlineData(ProbeKind.JLink, "WinUSB", false, false, ProbeDriverState.Ready, true)]
-        [InlineData(ProbeKind.Unknown, "WinUSB", false, false, ProbeDriverState.Ready, false)]
-        public void DriverStateDecidesWhetherAProbeCanFlash(ProbeKind kind, string service, bool driverMissing, bool winUsbInterface, ProbeDriverState state, bool canFlash)
+        [InlineData("StLink", "WinUSB", false, false, "Ready", true)]
+        [InlineData("StLink", "", true, false, "Missing", false)]
+        [InlineData("JLink", "JLINK", false, false, "NeedsWinUsb", false)]
+        [InlineData("JLink", "JLINK", false, true, "Ready", true)]
+        [InlineData("JLink", "WinUSB", false, false, "Ready", true)]
+        [InlineData("Unknown", "WinUSB", false, false, "Ready", false)]
+        public void DriverStateDecidesWhetherAProbeCanFlash(string kindName, string service, bool driverMissing, bool winUsbInterface, string state, bool canFlash)
         {
             // No J-Link software here: a J-Link on SEGGER's driver needs WinUSB.
             using (TestBench.JLinkInstalledAt(null))
             {
+                var kind = (ProbeKind)Enum.Parse(typeof(ProbeKind), kindName);
                 var probe = new ProbeInfo { Kind = kind, Service = service, DriverMissing = driverMissing, HasUsableInterface = winUsbInterface };
 
-                Assert.Equal(state, probe.DriverState);
+                Assert.Equal(state, probe.DriverState.ToString());
                 Assert.Equal(canFlash, probe.CanFlash);
                 Assert.Equal(kind == ProbeKind.JLink && service == "JLINK" && !winUsbInterface, probe.UsesSeggerDriver);
             }
