@@ -53,7 +53,7 @@ namespace OrderPaySys.Sdk
             }
         }
 
-        /// <summary>For tests and tries only: signs a user in, as a successful sign-in would.</summary>
+        /// <summary>For tests and tries only: signs a user in, as a successful sign-in would (null signs out).</summary>
         public static void SignInForTesting(string userId)
         {
             _signedInUser = userId;
@@ -67,7 +67,7 @@ namespace OrderPaySys.Sdk
                 var handler = client.SessionChanged;
                 if (handler != null)
                 {
-                    handler("login", false);
+                    handler(userId == null ? "logout" : "login", false);
                 }
             }
         }
