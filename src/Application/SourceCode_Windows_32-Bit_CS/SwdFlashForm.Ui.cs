@@ -251,7 +251,7 @@ namespace St32SwdFlasher
 
         private void LnkFooterSupport_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            OpenExternalTarget("mailto:support@zalvoria.com");
+            OpenExternalTarget("mailto:" + SupportEmail);
         }
 
         private static void OpenExternalTarget(string target)
