@@ -136,10 +136,10 @@ namespace St32SwdFlasher.Engine
             {
                 Directory.CreateDirectory(tempDir);
                 List<string> commands = ConnectCommands();
-                commands.Insert(commands.Count - 1, "h");
+                commands.Add("h");
                 if (_request.FullErase)
                 {
-                    commands.Insert(commands.Count - 1, "erase");
+                    commands.Add("erase");
                 }
                 var loads = new List<string>();
                 for (int i = 0; i < image.Segments.Count; i++)
@@ -149,25 +149,25 @@ namespace St32SwdFlasher.Engine
                     File.WriteAllBytes(Path.Combine(tempDir, name), segment.Data);
                     if (!_request.FullErase)
                     {
-                        commands.Insert(commands.Count - 1, "erase " + HexAddress(segment.Address) + " " + HexAddress((uint)(segment.Address + segment.Data.Length - 1)));
+                        commands.Add("erase " + HexAddress(segment.Address) + " " + HexAddress((uint)(segment.Address + segment.Data.Length - 1)));
                     }
                     loads.Add(name + ", " + HexAddress(segment.Address));
                 }
                 foreach (string load in loads)
                 {
-                    commands.Insert(commands.Count - 1, "loadbin " + load);
+                    commands.Add("loadbin " + load);
                 }
                 if (_request.Verify)
                 {
                     foreach (string load in loads)
                     {
-                        commands.Insert(commands.Count - 1, "verifybin " + load);
+                        commands.Add("verifybin " + load);
                     }
                 }
                 if (_request.AutoRestart)
                 {
-                    commands.Insert(commands.Count - 1, "r");
-                    commands.Insert(commands.Count - 1, "g");
+                    commands.Add("r");
+                    commands.Add("g");
                 }
 
                 int total = loads.Count;
@@ -193,7 +193,7 @@ namespace St32SwdFlasher.Engine
                     }
                 }, tempDir);
 
-                if (result.Killed || token.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                 {
                     throw new OperationCanceledException(token);
                 }
@@ -233,7 +233,7 @@ namespace St32SwdFlasher.Engine
             try
             {
                 List<string> commands = ConnectCommands();
-                commands.Insert(commands.Count - 1, "r");
+                commands.Add("r");
                 RunCommander(commands, AbortResetTimeoutSeconds, CancellationToken.None, null, null);
             }
             catch
@@ -297,11 +297,7 @@ namespace St32SwdFlasher.Engine
             {
                 Directory.CreateDirectory(tempDir);
                 string listPath = Path.Combine(tempDir, "devices.csv");
-                OpenOcdRunResult result = RunCommander(new List<string> { "ExpDevList " + listPath, "exit" }, ListTimeoutSeconds, token, null, tempDir, false);
-                if (result.Killed)
-                {
-                    throw new OperationCanceledException(token);
-                }
+                RunCommander(new List<string> { "ExpDevList " + listPath }, ListTimeoutSeconds, token, null, tempDir, false);
                 List<JLinkDevice> devices = File.Exists(listPath) ? ParseDeviceList(File.ReadAllLines(listPath)) : new List<JLinkDevice>();
                 if (devices.Count == 0)
                 {
@@ -356,7 +352,7 @@ namespace St32SwdFlasher.Engine
             return uint.TryParse(t, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value);
         }
 
-        /// <summary>Connect to the target (under reset when asked), then exit; callers insert their commands before "exit".</summary>
+        /// <summary>Connect to the target (under reset when asked); callers add their commands after these.</summary>
         private List<string> ConnectCommands()
         {
             var commands = new List<string>();
@@ -369,7 +365,6 @@ namespace St32SwdFlasher.Engine
             {
                 commands.Add("r1");
             }
-            commands.Add("exit");
             return commands;
         }
 
@@ -378,7 +373,7 @@ namespace St32SwdFlasher.Engine
             string script = Path.Combine(Path.GetTempPath(), "St32SwdFlasher-" + Guid.NewGuid().ToString("N") + ".jlink");
             try
             {
-                File.WriteAllText(script, string.Join(Environment.NewLine, commands) + Environment.NewLine, new UTF8Encoding(false));
+                File.WriteAllText(script, string.Join(Environment.NewLine, commands.Concat(new[] { "exit" })) + Environment.NewLine, new UTF8Encoding(false));
                 var args = new List<string> { "-NoGui", "1", "-ExitOnError", "1" };
                 if (withTarget)
                 {
