@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace St32SwdFlasher.Bench
 {
@@ -54,6 +55,19 @@ namespace St32SwdFlasher.Bench
                     || !string.Equals(Status, "OK", StringComparison.OrdinalIgnoreCase)
                     || Service.Length == 0;
             }
+        }
+
+        /// <summary>Its own service is WinUSB/libusb, or an interface row of the same VID/PID has one.</summary>
+        public bool HasWinUsb(IEnumerable<BenchDevice> bench)
+        {
+            return IsWinUsbService(Service)
+                || bench.Any(i => i.IsInterface && i.Vid == Vid && i.Pid == Pid && IsWinUsbService(i.Service));
+        }
+
+        public static bool IsWinUsbService(string service)
+        {
+            return service.IndexOf("winusb", StringComparison.OrdinalIgnoreCase) >= 0
+                || service.IndexOf("libusb", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         public string FlashFilePath

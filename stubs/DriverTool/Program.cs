@@ -7,17 +7,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using St32SwdFlasher.Bench;
+using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher.Stubs.DriverTool
 {
     internal static class Program
     {
-        private static readonly ushort[] StLinkPids =
-        {
-            0x3744, 0x3746, 0x3748, 0x3749, 0x374a, 0x374b, 0x374d, 0x374e, 0x374f,
-            0x3752, 0x3753, 0x3754, 0x3755, 0x3757
-        };
-
         private static int Main(string[] args)
         {
             string path = BenchFile.FilePath;
@@ -28,7 +23,7 @@ namespace St32SwdFlasher.Stubs.DriverTool
             }
 
             List<BenchDevice> devices = BenchFile.Load();
-            List<BenchDevice> toBind = devices.Where(d => IsProbe(d) && !HasWinUsb(d, devices)).ToList();
+            List<BenchDevice> toBind = devices.Where(d => IsProbe(d) && !d.HasWinUsb(devices)).ToList();
             if (toBind.Count == 0)
             {
                 Console.WriteLine("No probe needs the WinUSB driver; nothing was installed.");
@@ -54,24 +49,7 @@ namespace St32SwdFlasher.Stubs.DriverTool
         private static bool IsProbe(BenchDevice d)
         {
             if (d.IsInterface || !d.PnpDeviceId.StartsWith("USB\\", StringComparison.OrdinalIgnoreCase)) return false;
-            if (d.Vid == 0x0483 && StLinkPids.Contains(d.Pid)) return true;
-            if (d.Vid == 0x1366) return true;
-            string text = d.Name + " " + d.Service;
-            return text.IndexOf("CMSIS-DAP", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("DAPLink", StringComparison.OrdinalIgnoreCase) >= 0;
-        }
-
-        /// <summary>Its own service is WinUSB/libusb, or an interface row of the same VID/PID has one.</summary>
-        private static bool HasWinUsb(BenchDevice d, List<BenchDevice> devices)
-        {
-            return IsWinUsb(d.Service)
-                || devices.Any(i => i.IsInterface && i.Vid == d.Vid && i.Pid == d.Pid && IsWinUsb(i.Service));
-        }
-
-        private static bool IsWinUsb(string service)
-        {
-            return service.IndexOf("winusb", StringComparison.OrdinalIgnoreCase) >= 0
-                || service.IndexOf("libusb", StringComparison.OrdinalIgnoreCase) >= 0;
+            return ProbeIds.IsStLink(d.Vid, d.Pid) || ProbeIds.IsJLink(d.Vid) || ProbeIds.LooksLikeCmsisDap(d.Name, d.Service);
         }
 
         /// <summary>Sets fields 3-5 (Service, Status, ConfigManagerErrorCode), keeping the spacing around them.</summary>

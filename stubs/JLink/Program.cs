@@ -203,9 +203,7 @@ namespace JLinkStandIn
             foreach (BenchDevice device in BenchFile.Load())
             {
                 // SEGGER's software only sees a J-Link that keeps SEGGER's driver.
-                bool seggerDriver = !device.DriverMissing
-                    && device.Service.IndexOf("winusb", StringComparison.OrdinalIgnoreCase) < 0
-                    && device.Service.IndexOf("libusb", StringComparison.OrdinalIgnoreCase) < 0;
+                bool seggerDriver = !device.DriverMissing && !BenchDevice.IsWinUsbService(device.Service);
                 if (device.Vid == 0x1366 && !device.IsInterface && seggerDriver &&
                     (serial == null || string.Equals(device.Serial, serial, StringComparison.OrdinalIgnoreCase)))
                 {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using St32SwdFlasher.Bench;
+using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher.Stubs.OpenOcd
 {
@@ -25,11 +26,6 @@ namespace St32SwdFlasher.Stubs.OpenOcd
     {
         private const uint SectorSize = 2048;
         private static readonly string[] Drivers = { "hla", "st-link", "jlink", "cmsis-dap" };
-        private static readonly ushort[] StLinkPids =
-        {
-            0x3744, 0x3746, 0x3748, 0x3749, 0x374a, 0x374b, 0x374d, 0x374e, 0x374f,
-            0x3752, 0x3753, 0x3754, 0x3755, 0x3757
-        };
         /// <summary>Core revision and SW-DP id that each Cortex-M core reports.</summary>
         private static readonly Dictionary<string, string[]> Cores = new Dictionary<string, string[]>
         {
@@ -196,9 +192,7 @@ namespace St32SwdFlasher.Stubs.OpenOcd
             {
                 if (d.IsInterface || !IsKind(d) || (_serial != null && !string.Equals(d.Serial, _serial, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                bool usable = UsableService(d.Service)
-                    || bench.Any(i => i.IsInterface && i.Vid == d.Vid && i.Pid == d.Pid && UsableService(i.Service));
-                if (usable && !d.DriverMissing) return d;
+                if (d.HasWinUsb(bench) && !d.DriverMissing) return d;
             }
             if (_driver == "jlink") throw Fail("No J-Link device found.");
             if (_driver == "cmsis-dap") throw Fail("unable to find a CMSIS-DAP device");
@@ -207,22 +201,11 @@ namespace St32SwdFlasher.Stubs.OpenOcd
 
         private static bool IsKind(BenchDevice d)
         {
-            bool stLink = d.Vid == 0x0483 && StLinkPids.Contains(d.Pid);
-            bool jLink = d.Vid == 0x1366;
+            bool stLink = ProbeIds.IsStLink(d.Vid, d.Pid);
+            bool jLink = ProbeIds.IsJLink(d.Vid);
             if (_driver == "jlink") return jLink;
-            if (_driver == "cmsis-dap")
-            {
-                string text = d.Name + " " + d.Service;
-                return !stLink && !jLink && (text.IndexOf("CMSIS-DAP", StringComparison.OrdinalIgnoreCase) >= 0
-                    || text.IndexOf("DAPLink", StringComparison.OrdinalIgnoreCase) >= 0);
-            }
+            if (_driver == "cmsis-dap") return !stLink && !jLink && ProbeIds.LooksLikeCmsisDap(d.Name, d.Service);
             return stLink;
-        }
-
-        private static bool UsableService(string service)
-        {
-            return service.IndexOf("winusb", StringComparison.OrdinalIgnoreCase) >= 0
-                || service.IndexOf("libusb", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>Halts a running target and prints where it stopped (the reset vector of the flashed image).</summary>
