@@ -207,7 +207,7 @@ namespace St32SwdFlasher
             {
                 Process.Start(new ProcessStartInfo(path)
                 {
-                    UseShellExecute = false,
+                    UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(path)
                 });
             }

@@ -187,10 +187,6 @@ namespace St32SwdFlasher.Engine
                         verified++;
                         progress(85 + 14 * verified / total, SwdTexts.T("StageVerify") + " " + verified + "/" + total);
                     }
-                    else if (trimmed.Equals("J-Link>r", StringComparison.OrdinalIgnoreCase) && _request.AutoRestart)
-                    {
-                        progress(99, SwdTexts.T("StageReset"));
-                    }
                 }, tempDir);
 
                 if (token.IsCancellationRequested)
