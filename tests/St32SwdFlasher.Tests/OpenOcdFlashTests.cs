@@ -91,6 +91,28 @@ namespace St32SwdFlasher.Tests
         }
 
         [Fact]
+        public void ASegmentAcrossTwoAdjacentBanksIsSplitAtTheBoundary()
+        {
+            UiTexts.SetLanguage(UiLanguage.EnUs);
+            using (var bench = new TestBench(StLink))
+            {
+                byte[] data = TestBench.Pattern(0x200, 5);
+                FirmwareImage image = FirmwareImage.Load(bench.WriteFile("fw.bin", data), 0x08007F00);
+                var session = new OpenOcdSession(EngineRun.Request(ProbeEnumerator.Enumerate()[0], image, "STM32F1"));
+                session.Probe(System.Threading.CancellationToken.None, true);
+                // As a dual-bank part reports its flash: two adjacent halves.
+                session.Banks[0].Size = 0x8000;
+                session.Banks.Add(new FlashBank { Index = 1, BaseAddress = 0x08008000, Size = 0x8000 });
+                var stages = new List<string>();
+
+                session.Flash(image, (percent, stage) => stages.Add(stage), null, System.Threading.CancellationToken.None);
+
+                Assert.Contains("Writing 2/2", stages);
+                Assert.Equal(data, bench.Flash("0670FF505150").Skip(0x7F00).Take(0x200));
+            }
+        }
+
+        [Fact]
         public void FirmwareOutsideTheFlashIsRefused()
         {
             using (var bench = new TestBench(StLink))

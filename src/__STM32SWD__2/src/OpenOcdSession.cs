@@ -439,7 +439,8 @@ namespace St32SwdFlasher.Engine
             {
                 byte[] segData = segment.Data;
                 uint segAddr = segment.Address;
-                bool inBank = Banks.Any(b => b.Contains(segAddr, (uint)segData.Length));
+                // First and last byte in flash; the chunk loop splits the writes at bank boundaries.
+                bool inBank = RemainingInBank(segAddr) > 0 && RemainingInBank(segAddr + (uint)segData.Length - 1) > 0;
                 if (!inBank)
                 {
                     // The option-byte / system area (0x1FFxxxxx) is skipped; anything else outside
