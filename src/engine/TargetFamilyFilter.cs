@@ -1,14 +1,5 @@
 namespace St32SwdFlasher.Engine
 {
-    internal enum ProbeRunStatus
-    {
-        Idle,
-        Downloading,
-        Restarting,
-        Stopped,
-        Completed
-    }
-
     internal enum TargetFamilyFilter
     {
         Any,

@@ -1,0 +1,11 @@
+namespace St32SwdFlasher.Engine
+{
+    internal enum ProbeRunStatus
+    {
+        Idle,
+        Downloading,
+        Restarting,
+        Stopped,
+        Completed
+    }
+}
