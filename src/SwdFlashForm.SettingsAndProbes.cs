@@ -7,7 +7,7 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Engine = St32SwdFlasher.Engine;
+using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher
 {
@@ -293,7 +293,7 @@ namespace St32SwdFlasher
                 }
                 catch { }
             }
-            Engine.OpenOcdRunner.KillAll();
+            OpenOcdRunner.KillAll();
             if (_orderPay != null) _orderPay.Dispose();
             base.OnFormClosing(e);
         }
@@ -395,15 +395,15 @@ namespace St32SwdFlasher
             if (AnyEngineRunning())
                 return;
 
-            Engine.JLinkLocator.Reset();
+            JLinkLocator.Reset();
             dgvProbes.Rows.Clear();
             _nextProbeSeq = 1;
             _probeByKey.Clear();
             _visibleProbes.Clear();
 
-            List<Engine.ProbeInfo> all;
-            try { all = Engine.ProbeEnumerator.Enumerate(); }
-            catch (Exception ex) { AppendLog(string.Format(T("LogEnumFailedDebuggers"), ex.Message)); all = new List<Engine.ProbeInfo>(); }
+            List<ProbeInfo> all;
+            try { all = ProbeEnumerator.Enumerate(); }
+            catch (Exception ex) { AppendLog(string.Format(T("LogEnumFailedDebuggers"), ex.Message)); all = new List<ProbeInfo>(); }
 
             var filter = GetInterfaceFilter();
             foreach (var p in all)
@@ -428,24 +428,24 @@ namespace St32SwdFlasher
 
             TrackEvent("probe_scan",
                 "probe_count", _probeCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "stlink_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.StLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "jlink_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.JLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "cmsis_dap_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.CmsisDap).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "stlink_count", _visibleProbes.Count(p => p.Kind == ProbeKind.StLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "jlink_count", _visibleProbes.Count(p => p.Kind == ProbeKind.JLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "cmsis_dap_count", _visibleProbes.Count(p => p.Kind == ProbeKind.CmsisDap).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "trigger", string.IsNullOrEmpty(trigger) ? "refresh" : trigger);
         }
 
-        private static bool MatchesFilter(Engine.ProbeInfo probe, Engine.ProbeKindFilter filter)
+        private static bool MatchesFilter(ProbeInfo probe, ProbeKindFilter filter)
         {
             switch (filter)
             {
-                case Engine.ProbeKindFilter.StLink: return probe.Kind == Engine.ProbeKind.StLink;
-                case Engine.ProbeKindFilter.JLink: return probe.Kind == Engine.ProbeKind.JLink;
-                case Engine.ProbeKindFilter.CmsisDap: return probe.Kind == Engine.ProbeKind.CmsisDap;
+                case ProbeKindFilter.StLink: return probe.Kind == ProbeKind.StLink;
+                case ProbeKindFilter.JLink: return probe.Kind == ProbeKind.JLink;
+                case ProbeKindFilter.CmsisDap: return probe.Kind == ProbeKind.CmsisDap;
                 default: return true;
             }
         }
 
-        private void AddProbeRow(Engine.ProbeInfo probe)
+        private void AddProbeRow(ProbeInfo probe)
         {
             int rowIdx = dgvProbes.Rows.Add(true, _nextProbeSeq++, probe.ShortLabel, "0%", T("StatusIdle"), "", T("Stop"), T("Log"));
             dgvProbes.Rows[rowIdx].Tag = probe.Key;
@@ -486,9 +486,9 @@ namespace St32SwdFlasher
                 return;
             }
 
-            List<Engine.ProbeInfo> current;
-            try { current = Engine.ProbeEnumerator.Enumerate(); }
-            catch (Exception ex) { AppendLog(string.Format(T("LogEnumFailedDebuggers"), ex.Message)); current = new List<Engine.ProbeInfo>(); }
+            List<ProbeInfo> current;
+            try { current = ProbeEnumerator.Enumerate(); }
+            catch (Exception ex) { AppendLog(string.Format(T("LogEnumFailedDebuggers"), ex.Message)); current = new List<ProbeInfo>(); }
 
             ResetProbeListForListen();
 
@@ -528,7 +528,7 @@ namespace St32SwdFlasher
             AppendLog(T("LogListenStartDebuggers"));
         }
 
-        private bool AddListenedProbe(Engine.ProbeInfo probe)
+        private bool AddListenedProbe(ProbeInfo probe)
         {
             if (dgvProbes.IsDisposed)
                 return false;
@@ -565,9 +565,9 @@ namespace St32SwdFlasher
 
             TrackEvent("probe_scan",
                 "probe_count", _probeCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "stlink_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.StLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "jlink_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.JLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                "cmsis_dap_count", _visibleProbes.Count(p => p.Kind == Engine.ProbeKind.CmsisDap).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "stlink_count", _visibleProbes.Count(p => p.Kind == ProbeKind.StLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "jlink_count", _visibleProbes.Count(p => p.Kind == ProbeKind.JLink).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "cmsis_dap_count", _visibleProbes.Count(p => p.Kind == ProbeKind.CmsisDap).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "trigger", "listen");
         }
 
@@ -651,8 +651,8 @@ namespace St32SwdFlasher
 
             // Hand the driver dialog a fresh probe snapshot; fall back to the
             // currently visible probes when enumeration fails.
-            List<Engine.ProbeInfo> snapshot;
-            try { snapshot = Engine.ProbeEnumerator.Enumerate(); }
+            List<ProbeInfo> snapshot;
+            try { snapshot = ProbeEnumerator.Enumerate(); }
             catch { snapshot = _visibleProbes.ToList(); }
 
             using (var dlg = new DriverAssistantForm(snapshot))

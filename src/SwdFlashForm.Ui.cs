@@ -6,8 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 using St32SwdFlasher.Engine;
-using D = System.Drawing;
-using F = System.Windows.Forms;
 
 namespace St32SwdFlasher
 {
@@ -240,7 +238,7 @@ namespace St32SwdFlasher
             lnkFooterSite.Text = SiteLabel;
             lnkFooterSupport.Text = SupportEmail;
             lblFooterMarket.Text = string.Format(T("FooterMarket"), _orderPay == null ? "standard" : _orderPay.MarketName);
-            lblFooterVersion.Text = string.Format(T("FooterVersion"), F.Application.ProductVersion);
+            lblFooterVersion.Text = string.Format(T("FooterVersion"), Application.ProductVersion);
             _footerToolTip.SetToolTip(lnkFooterSite, string.Format(T("FooterOpenSite"), SiteLabel));
             _footerToolTip.SetToolTip(lnkFooterSupport, string.Format(T("FooterContact"), SupportEmail));
         }
@@ -462,7 +460,7 @@ namespace St32SwdFlasher
         }
         private static void DrawEmptyProbeIcon(Graphics g, Rectangle bounds)
         {
-            Color lightGray = D.Color.FromArgb(199, 205, 214);
+            Color lightGray = Color.FromArgb(199, 205, 214);
             float scale = Math.Min(bounds.Width / 48f, bounds.Height / 30f);
             float dotSize = Math.Max(2f, 4f * scale);
             int radius = Math.Max(2, (int)Math.Round(6f * scale));

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace St32SwdFlasher
 {
     /// <summary>The three button roles.</summary>

@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using St32SwdFlasher.Engine;
-
 namespace St32SwdFlasher
 {
     internal enum UiLanguage
