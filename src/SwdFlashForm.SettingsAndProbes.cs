@@ -209,8 +209,7 @@ namespace St32SwdFlasher
                 RebuildTargetCombo(false);
 
                 // Target by Id.
-                var savedId = GetSavedSetting("Target");
-                SelectTargetById(savedId);
+                SelectTargetById(GetSavedSetting("Target"));
 
                 int speedValue;
                 if (int.TryParse(GetSavedSetting("Speed"), out speedValue))
@@ -275,7 +274,7 @@ namespace St32SwdFlasher
         {
             try { _statusAnimTimer.Stop(); } catch { }
             SaveSettings();
-            // Report the open flow's result to ElsaZa before closing; a
+            // Report the open flow's result to the account SDK before closing; a
             // standalone session has no flow id and reports nothing.
             string flowId = _flowId;
             if (!string.IsNullOrEmpty(flowId))
