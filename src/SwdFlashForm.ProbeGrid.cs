@@ -127,7 +127,7 @@ namespace St32SwdFlasher
                         break;
 
                     case StatusIconKind.Error:
-                        using (SolidBrush badge = new SolidBrush(Color.FromArgb(239, 68, 68)))
+                        using (SolidBrush badge = new SolidBrush(UiTheme.Danger))
                         using (Pen cross = new Pen(Color.White, 2f * scale))
                         {
                             cross.StartCap = LineCap.Round;

@@ -340,11 +340,11 @@ namespace St32SwdFlasher
 
             RowStyle titleRow = rootLayout.RowStyles[4];
             titleRow.SizeType = SizeType.Absolute;
-            titleRow.Height = show ? UiTheme.Scale(32) : 0f;
+            titleRow.Height = show ? UiTheme.Scale(LogTitleRowHeight) : 0f;
 
             RowStyle cardRow = rootLayout.RowStyles[5];
             cardRow.SizeType = SizeType.Absolute;
-            cardRow.Height = show ? UiTheme.Scale(154) : 0f;
+            cardRow.Height = show ? UiTheme.Scale(LogCardRowHeight) : 0f;
 
             if (show)
                 BeginInvokeDeferred(UpdateLogScrollBar);

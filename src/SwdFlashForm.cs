@@ -16,8 +16,8 @@ namespace St32SwdFlasher
 {
     public partial class SwdFlashForm : Form
     {
-        private const float LogTitleRowHeight = 32f;
-        private const float LogCardRowHeight = 154f;
+        private const int LogTitleRowHeight = 32;
+        private const int LogCardRowHeight = 154;
         private const uint DefaultFlashAddress = 0x08000000;
         private const string SupportEmail = "support@flasher-vendor.example";
         private const string SiteUrl = "https://www.flasher-vendor.example";
