@@ -7,9 +7,9 @@ using St32SwdFlasher.Engine;
 
 namespace St32SwdFlasher
 {
-    // Modální okno, které každých 500 ms hledá nově připojené sondy a předává je
-    // onProbeDetected. Úspěšně přidané sondy se vypisují do seznamu a počítají.
-    // Zavírá se tlačítkem Stop.
+    // Modal window that looks for newly plugged probes every 500 ms and hands them to
+    // onProbeDetected. The probes it accepts are listed and counted.
+    // The Stop button closes it.
     internal sealed class ProbeListenForm : Form
     {
         private readonly ProbeListenStrings _strings;
@@ -40,23 +40,23 @@ namespace St32SwdFlasher
             Text = _strings.WindowTitle;
             BackColor = UiTheme.CardBack;
             Font = UiTheme.CreateFont();
-            // Manuální škálování: žádné automatické DPI škálování podle Font,
-            // rozměry jsou explicitní.
+            // Manual scaling: no automatic DPI scaling by Font,
+            // the sizes are explicit.
             AutoScaleMode = AutoScaleMode.None;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            // Padding na kraj: obsah (záhlaví, instrukce, seznam, tlačítko) musí mít volnou
-            // plochu k okraji karty, aby nic nepřiléhalo k obrysu dialogu.
+            // Padding at the edge: the content (heading, steps, list, button) keeps free
+            // space to the card's edge, so nothing touches the dialog's outline.
             Padding = new Padding(UiTheme.Scale(42), UiTheme.Scale(36), UiTheme.Scale(42), UiTheme.Scale(14));
 
             ClientSize = new Size(UiTheme.Scale(500), UiTheme.Scale(452));
             DoubleBuffered = true;
 
-            // Hlavní layout v jednom sloupci: záhlaví (spinner | nadpis), instrukce,
-            // stav, seznam sond (procentuální výška), počítadlo a tlačítko Stop.
+            // Main layout in one column: heading (spinner | title), steps,
+            // state, probe list (percent height), counter and the Stop button.
             var root = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
@@ -67,15 +67,15 @@ namespace St32SwdFlasher
                 Padding = new Padding(0)
             };
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(46))); // záhlaví
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(10))); // mezera
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(68))); // instrukce
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(24))); // aktuální stav
-            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); // seznam sond
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(34))); // počítadlo
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(46))); // heading
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(10))); // gap
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(68))); // steps
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(24))); // current state
+            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); // probe list
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(34))); // counter
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, UiTheme.Scale(52))); // stop
 
-            // Záhlaví: spinner + nadpis s tečkami
+            // Heading: spinner + title with dots
             var headerPanel = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
@@ -111,7 +111,7 @@ namespace St32SwdFlasher
             headerPanel.Controls.Add(_spinner, 0, 0);
             headerPanel.Controls.Add(_heading, 1, 0);
 
-            // Instrukce + stav
+            // Steps + state
             var instr = new Label
             {
                 Dock = DockStyle.Fill,
@@ -137,7 +137,7 @@ namespace St32SwdFlasher
                 Margin = new Padding(0)
             };
 
-            // --- Panel sond: tenký card + seznam přidaných sond + prázdný hint ---
+            // --- Probe panel: thin card + list of added probes + empty hint ---
             var probePanel = new RoundedPanel
             {
                 Dock = DockStyle.Fill,
@@ -191,7 +191,7 @@ namespace St32SwdFlasher
             _listScroll.BringToFront();
             UpdateListScrollBar();
 
-            // --- Počítadlo: kolik sond bylo v relaci přidáno postupně ---
+            // --- Counter: how many probes this session has added ---
             _counter = new Label
             {
                 Dock = DockStyle.Fill,
@@ -204,7 +204,7 @@ namespace St32SwdFlasher
                 Margin = new Padding(0)
             };
 
-            // --- Stop tlačítko dole ---
+            // --- Stop button at the bottom ---
             var stopButton = new FlatButton
             {
                 Text = _strings.StopText,
@@ -219,7 +219,7 @@ namespace St32SwdFlasher
                 Close();
             };
 
-            // Naplnění buněk root TableLayoutPanel
+            // Fill the cells of the root TableLayoutPanel
             root.Controls.Add(headerPanel, 0, 0);
             root.Controls.Add(instr, 0, 2);
             root.Controls.Add(_current, 0, 3);
@@ -277,7 +277,7 @@ namespace St32SwdFlasher
             }
             catch
             {
-                // Enumerace může selhat — jen počkej na další tick.
+                // Enumeration can fail: just wait for the next tick.
                 return;
             }
 
@@ -288,7 +288,7 @@ namespace St32SwdFlasher
             {
                 if (!_knownProbes.Contains(probe.Key))
                 {
-                    // Nová sonda: do seznamu se přidá jen při úspěšném callbacku.
+                    // New probe: listed only when the callback accepts it.
                     bool attachOk;
                     try
                     {
@@ -321,8 +321,8 @@ namespace St32SwdFlasher
             UpdateListScrollBar();
         }
 
-        // Scroll rozsah dle aktuální viditelnosti v panelu sond (Range = jen
-        // viditelná část seznamu)
+        // Scroll range from what the probe panel shows now (the visible part
+        // of the list)
         private void UpdateListScrollBar()
         {
             int itemHeight = Math.Max(1, _list.ItemHeight);
@@ -330,7 +330,7 @@ namespace St32SwdFlasher
             _listScroll.SetRange(_list.Items.Count, visibleItems, _list.TopIndex);
         }
 
-        // Točení myší posunuje SAMOTNÝ SEZNAM o 3 položky (ne celý formulář)
+        // The mouse wheel scrolls the list itself by 3 items (not the whole form)
         private void ListMouseWheel(object sender, MouseEventArgs e)
         {
             int itemHeight = Math.Max(1, _list.ItemHeight);

@@ -584,7 +584,7 @@ namespace St32SwdFlasher
                     e.Graphics.FillPath(brush, trackPath);
                 }
                 
-                // 防呆：确保绘制的总宽度恒定，且在有进度时至少显示 6 像素的近圆形端点
+                // Never wider than the track; any progress shows at least a round end of the bar's height (6 px).
                 int fw = (int)(bar.Width * percent / 100.0);
                 if (fw > 0)
                 {
