@@ -78,7 +78,7 @@ namespace St32SwdFlasher.Engine
             {
                 throw new FirmwareFormatException(FirmwareError.TooLarge, data.Length + " bytes");
             }
-            if (baseAddress + (long)data.Length > AddressSpace)
+            if (baseAddress + data.Length > AddressSpace)
             {
                 throw new FirmwareFormatException(FirmwareError.InvalidAddress, "0x" + baseAddress.ToString("X8", CultureInfo.InvariantCulture));
             }
