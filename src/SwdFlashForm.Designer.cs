@@ -23,7 +23,7 @@ namespace St32SwdFlasher
             this.headerLayout = new System.Windows.Forms.TableLayoutPanel();
             this.fileRow = new System.Windows.Forms.TableLayoutPanel();
             this.lblFile = new System.Windows.Forms.Label();
-            this.tbFile = new St32SwdFlasher.RoundedComboBox();
+            this.cmbFile = new St32SwdFlasher.RoundedComboBox();
             this.btnBrowse = new St32SwdFlasher.FlatButton();
             this.btnClearHistory = new St32SwdFlasher.FlatButton();
             this.settingsRow1 = new System.Windows.Forms.TableLayoutPanel();
@@ -241,7 +241,7 @@ namespace St32SwdFlasher
             this.fileRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this.fileRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this.fileRow.Controls.Add(this.lblFile, 0, 0);
-            this.fileRow.Controls.Add(this.tbFile, 1, 0);
+            this.fileRow.Controls.Add(this.cmbFile, 1, 0);
             this.fileRow.Controls.Add(this.btnBrowse, 2, 0);
             this.fileRow.Controls.Add(this.btnClearHistory, 3, 0);
             this.fileRow.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -259,15 +259,15 @@ namespace St32SwdFlasher
             this.lblFile.Name = "lblFile";
             this.lblFile.TabIndex = 0;
             // 
-            // tbFile
+            // cmbFile
             // 
-            this.tbFile.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
-            this.tbFile.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDown;
-            this.tbFile.FormattingEnabled = true;
-            this.tbFile.Margin = new System.Windows.Forms.Padding(0, 0, 10, 0);
-            this.tbFile.MaxDropDownItems = 10;
-            this.tbFile.Name = "tbFile";
-            this.tbFile.TabIndex = 1;
+            this.cmbFile.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.cmbFile.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDown;
+            this.cmbFile.FormattingEnabled = true;
+            this.cmbFile.Margin = new System.Windows.Forms.Padding(0, 0, 10, 0);
+            this.cmbFile.MaxDropDownItems = 10;
+            this.cmbFile.Name = "cmbFile";
+            this.cmbFile.TabIndex = 1;
             // 
             // btnBrowse
             // 

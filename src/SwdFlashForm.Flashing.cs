@@ -43,7 +43,7 @@ namespace St32SwdFlasher
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(tbFile.Text) || !File.Exists(tbFile.Text))
+            if (string.IsNullOrWhiteSpace(cmbFile.Text) || !File.Exists(cmbFile.Text))
             {
                 MessageBox.Show(T("MsgNoFirmware"), T("TitleError"),
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -111,7 +111,7 @@ namespace St32SwdFlasher
             }
 
             uint baseAddress = 0;
-            string ext = Path.GetExtension(tbFile.Text) ?? string.Empty;
+            string ext = Path.GetExtension(cmbFile.Text) ?? string.Empty;
             string formatHint = ext.TrimStart('.').ToLowerInvariant();
             bool hexByExt = formatHint == "hex" || formatHint == "ihex";
             if (!hexByExt && !TryParseHexAddress(tbAddr.Text, out baseAddress))
@@ -124,7 +124,7 @@ namespace St32SwdFlasher
             FirmwareImage image;
             try
             {
-                image = FirmwareImage.Load(tbFile.Text, baseAddress);
+                image = FirmwareImage.Load(cmbFile.Text, baseAddress);
             }
             catch (FirmwareFormatException fex)
             {
@@ -139,7 +139,7 @@ namespace St32SwdFlasher
                 return;
             }
 
-            AddFileHistory(tbFile.Text);
+            AddFileHistory(cmbFile.Text);
 
             if (image.IsHex)
             {
@@ -153,7 +153,7 @@ namespace St32SwdFlasher
 
             int totalBytes = (int)Math.Min(int.MaxValue, image.TotalBytes);
 
-            string fileName = Path.GetFileName(tbFile.Text) ?? string.Empty;
+            string fileName = Path.GetFileName(cmbFile.Text) ?? string.Empty;
             string addrHex = "0x" + image.BaseAddress.ToString("X8", CultureInfo.InvariantCulture);
             string fmtName = image.IsHex ? "hex" : "bin";
             string iface = Convert.ToString(cmbInterface.SelectedItem) ?? string.Empty;
@@ -169,7 +169,7 @@ namespace St32SwdFlasher
             string flowId = BeginFlow(flow);
 
             long fileSize = 0;
-            try { fileSize = new FileInfo(tbFile.Text).Length; } catch { }
+            try { fileSize = new FileInfo(cmbFile.Text).Length; } catch { }
             TrackEvent("flash_start",
                 new[]
                 {

@@ -32,7 +32,7 @@ namespace St32SwdFlasher
             cmbInterface.Enabled = !busy;
             cmbReset.Enabled = !busy;
             tbAddr.Enabled = !busy;
-            tbFile.Enabled = !busy;
+            cmbFile.Enabled = !busy;
             chkVerify.Enabled = !busy;
             chkFullErase.Enabled = !busy;
             chkAutoRestart.Enabled = !busy;

@@ -51,7 +51,7 @@ namespace St32SwdFlasher
 
         private void ClearComboSelections()
         {
-            foreach (RoundedComboBox box in new[] { tbFile, cmbTarget, cmbSpeed, cmbInterface, cmbReset, cmbLanguage })
+            foreach (RoundedComboBox box in new[] { cmbFile, cmbTarget, cmbSpeed, cmbInterface, cmbReset, cmbLanguage })
             {
                 if (box == null) continue;
                 try { box.SelectionStart = box.Text.Length; box.SelectionLength = 0; }
@@ -84,7 +84,7 @@ namespace St32SwdFlasher
             foreach (CheckBox cb in new[] { chkShowLog, chkVerify, chkFullErase, chkAutoRestart })
                 cb.ForeColor = UiTheme.TextSecondary;
 
-            foreach (RoundedComboBox box in new[] { tbFile, cmbLanguage, cmbTarget, cmbSpeed, cmbInterface, cmbReset })
+            foreach (RoundedComboBox box in new[] { cmbFile, cmbLanguage, cmbTarget, cmbSpeed, cmbInterface, cmbReset })
             {
                 box.BackColor = UiTheme.InputBack;
                 box.ForeColor = UiTheme.TextPrimary;
@@ -255,7 +255,7 @@ namespace St32SwdFlasher
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     { "Language", GetLanguageSettingKey(_languageChoice) },
-                    { "Firmware", tbFile.Text ?? string.Empty },
+                    { "Firmware", cmbFile.Text ?? string.Empty },
                     { "Target", GetSelectedTarget()?.Id ?? string.Empty },
                     { "Interface", cmbInterface.SelectedIndex.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                     { "Speed", GetSelectedSpeedKhz().ToString(System.Globalization.CultureInfo.InvariantCulture) },
@@ -301,12 +301,12 @@ namespace St32SwdFlasher
         {
             try
             {
-                tbFile.Items.Clear();
+                cmbFile.Items.Clear();
                 var files = _store.LoadHistory();
                 if (files.Length == 0)
                     return;
-                tbFile.Items.AddRange(files);
-                tbFile.Text = files[0];
+                cmbFile.Items.AddRange(files);
+                cmbFile.Text = files[0];
             }
             catch (Exception ex) { AppendLog(string.Format(T("LogLoadHistoryFailed"), ex.Message)); }
         }
@@ -318,9 +318,9 @@ namespace St32SwdFlasher
             try
             {
                 var list = _store.AddHistory(filePath);
-                tbFile.Items.Clear();
-                tbFile.Items.AddRange(list);
-                tbFile.Text = filePath;
+                cmbFile.Items.Clear();
+                cmbFile.Items.AddRange(list);
+                cmbFile.Text = filePath;
             }
             catch (Exception ex) { AppendLog(string.Format(T("LogSaveHistoryFailed"), ex.Message)); }
         }
@@ -329,7 +329,7 @@ namespace St32SwdFlasher
         {
             var saved = GetSavedSetting("Firmware");
             if (!string.IsNullOrWhiteSpace(saved) && File.Exists(saved))
-                tbFile.Text = saved;
+                cmbFile.Text = saved;
         }
 
         private void UpdateLogSectionVisibility()
@@ -581,7 +581,7 @@ namespace St32SwdFlasher
                 ofd.Filter = "Firmware files (*.bin;*.hex;*.ihex)|*.bin;*.hex;*.ihex|All files (*.*)|*.*";
                 if (ofd.ShowDialog(this) == DialogResult.OK)
                 {
-                    tbFile.Text = ofd.FileName;
+                    cmbFile.Text = ofd.FileName;
                     AddFileHistory(ofd.FileName);
                 }
             }
@@ -592,8 +592,8 @@ namespace St32SwdFlasher
             try
             {
                 _store.ClearHistory();
-                tbFile.Items.Clear();
-                tbFile.Text = string.Empty;
+                cmbFile.Items.Clear();
+                cmbFile.Text = string.Empty;
                 AppendLog(T("MsgHistoryCleared"));
             }
             catch (Exception ex)

@@ -70,7 +70,7 @@ namespace St32SwdFlasher
         private TableLayoutPanel headerLayout;
         private TableLayoutPanel fileRow;
         private Label lblFile;
-        private RoundedComboBox tbFile;
+        private RoundedComboBox cmbFile;
         private FlatButton btnBrowse;
         private FlatButton btnClearHistory;
         private TableLayoutPanel settingsRow1;
@@ -555,7 +555,7 @@ namespace St32SwdFlasher
             dgvProbes.RowTemplate.Height = UiTheme.Scale(dgvProbes.RowTemplate.Height);
             dgvProbes.ColumnHeadersHeight = UiTheme.Scale(dgvProbes.ColumnHeadersHeight);
             tbAddr.ApplyDpiLayout();
-            foreach (var combo in new[] { cmbLanguage, tbFile, cmbTarget, cmbSpeed, cmbInterface, cmbReset })
+            foreach (var combo in new[] { cmbLanguage, cmbFile, cmbTarget, cmbSpeed, cmbInterface, cmbReset })
             {
                 HookComboToCell(combo);
             }
