@@ -781,7 +781,7 @@ namespace St32SwdFlasher
                 try { current = dgvProbes.FirstDisplayedScrollingRowIndex; }
                 catch { }
             }
-            ScrollProbesTo(current - Math.Sign(e.Delta) * 3);
+            ScrollProbesTo(Math.Max(0, Math.Min(dgvProbes.Rows.Count - 1, current - Math.Sign(e.Delta) * 3)));
             UpdateProbeScrollBar();
             var handled = e as HandledMouseEventArgs;
             if (handled != null)
