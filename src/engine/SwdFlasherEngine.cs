@@ -100,11 +100,12 @@ namespace St32SwdFlasher.Engine
                 _session = session;
 
                 string invalid = session.Validate();
-                if (invalid != null) { RaiseError(invalid); return; }
+                if (invalid != null) { _status = ProbeRunStatus.Stopped; RaiseError(invalid); return; }
 
                 // Several probes of the same kind and no usable serial: the selection is ambiguous.
                 if (!session.HasUsableSerial && sameKindProbeCount > 1)
                 {
+                    _status = ProbeRunStatus.Stopped;
                     RaiseError(SwdTexts.T("MsgProbeSelectAmbiguous"));
                     return;
                 }
